@@ -41,6 +41,12 @@ namespace CalneLia_Common
         // The hour that the metrics run in
         const string MetricsRunInHour = "2";
 
+        // Folder operations take the path with this system's separator (no change on Windows)
+        static string localPath(string path)
+        {
+            return path.Replace('\\', Path.DirectorySeparatorChar);
+        }
+
         static LoggingObjCollection Log(string eventStr, string messageStr, bool success, bool returnToDash = false)
         {
             return new LoggingObjCollection { new LoggingObj { EventStr = eventStr, MessageStr = messageStr, Success = success, ReturnToDash = returnToDash || !success } };
@@ -403,7 +409,7 @@ namespace CalneLia_Common
         {
             try
             {
-                long size = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length);
+                long size = Directory.GetFiles(localPath(folder), "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length);
                 return Log("checkDirSize", folder + " holds " + size + " bytes", true);
             }
             catch (Exception ex)
@@ -506,7 +512,7 @@ namespace CalneLia_Common
         /// </summary>
         public static SqlCommand SQL_AddDataToSourceConfig()
         {
-            string folder = EDTFolder + @"IM1\Integration";
+            string folder = localPath(EDTFolder + @"IM1\Integration");
             string[] files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.csv") : new string[0];
             return sourceConfigSQL(files.SelectMany(File.ReadAllLines).Where(line => line.Contains(","))
                 .SelectMany(line => line.Split(new[] { ',' }, 2).Select(s => s.Trim())).ToArray());
