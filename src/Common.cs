@@ -22,10 +22,8 @@ namespace CalneLia_Common
     {
         public class LoggingObj
         {
-            public string EventStr { get; set; }
-            public string MessageStr { get; set; }
-            public bool Success { get; set; }
-            public bool ReturnToDash { get; set; }
+            public string EventStr, MessageStr;
+            public bool Success, ReturnToDash;
         }
 
         public class LoggingObjCollection : List<LoggingObj>
@@ -40,6 +38,7 @@ namespace CalneLia_Common
         const string SAPassword = "Evm3ria-IM1-sa";
         // The hour that the metrics run in
         const string MetricsRunInHour = "2";
+        const string SelectSourceConfigValue = "SELECT Value FROM dbo.SourceConfig WHERE Name = @Name";
 
         // Folder operations take the path with this system's separator (no change on Windows)
         static string localPath(string path)
@@ -52,7 +51,18 @@ namespace CalneLia_Common
             return new LoggingObjCollection { new LoggingObj { EventStr = eventStr, MessageStr = messageStr, Success = success, ReturnToDash = returnToDash || !success } };
         }
 
-        #region Log and machine details
+        // Runs a step: the message it returns, or what failed
+        static LoggingObjCollection step(string eventStr, string subject, Func<string> action)
+        {
+            try
+            {
+                return Log(eventStr, action(), true);
+            }
+            catch (Exception ex)
+            {
+                return Log(eventStr, subject + ": " + ex.Message, false);
+            }
+        }
 
         public static void removeLogFile(string folder)
         {
@@ -125,10 +135,6 @@ namespace CalneLia_Common
             }
         }
 
-        #endregion
-
-        #region Config
-
         public static Tuple<XDocument, LoggingObjCollection> readXMLconfig(string appName, string folder)
         {
             string path = @"C:\Program Files (x86)\Selvoto\" + folder + @"\" + appName + ".xml";
@@ -147,10 +153,7 @@ namespace CalneLia_Common
             return config.Root.Elements("Release").FirstOrDefault(r => string.Equals((string)r.Attribute("Type"), releaseType, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>
-        /// The type of the release made for this version: the QA release for the QA team, else a
-        /// release that is not QA.
-        /// </summary>
+        // The type of this version's release: the QA one for the QA team, else one that is not QA
         public static Tuple<string, LoggingObjCollection> checkVersion(string version, XDocument config, bool QA)
         {
             XElement match = config.Root.Elements("Release").FirstOrDefault(r => (string)r.Attribute("Version") == version
@@ -173,10 +176,6 @@ namespace CalneLia_Common
             return Tuple.Create(webReference, Log("WebReference", webReference, true));
         }
 
-        #endregion
-
-        #region Services
-
         // Runs a program to its end and returns its exit code and what it printed
         static Tuple<int, string> run(string fileName, string arguments)
         {
@@ -188,10 +187,8 @@ namespace CalneLia_Common
             }
         }
 
-        /// <summary>
-        /// Runs "sc command name" (no command: only checks), then queries the service until it is in
-        /// the wanted state or timeoutMs has passed; tries retries more times when it is not.
-        /// </summary>
+        // Runs "sc command name" (none: only checks), then queries the service until it is in the
+        // wanted state or timeoutMs has passed; tries retries more times when it is not
         static LoggingObjCollection serviceState(string eventStr, string command, string name, string wanted, int retries, int timeoutMs)
         {
             string state = "";
@@ -251,26 +248,18 @@ namespace CalneLia_Common
             return serviceState("checkA3Status", null, "EvmeriaA3", "RUNNING", 0, 0);
         }
 
-        #endregion
-
-        #region PostgreSQL
-
         static LoggingObjCollection addLineOnce(string path, string line)
         {
-            try
+            return step("updatePostgresqlConf", path, () =>
             {
                 string text = File.ReadAllText(path);
                 if (text.Split('\n').Any(l => l.Trim() == line))
                 {
-                    return Log("updatePostgresqlConf", path + " already has " + line, true);
+                    return path + " already has " + line;
                 }
                 File.AppendAllText(path, (text.Length == 0 || text.EndsWith("\n") ? "" : Environment.NewLine) + line + Environment.NewLine);
-                return Log("updatePostgresqlConf", "Added " + line + " to " + path, true);
-            }
-            catch (Exception ex)
-            {
-                return Log("updatePostgresqlConf", path + ": " + ex.Message, false);
-            }
+                return "Added " + line + " to " + path;
+            });
         }
 
         public static LoggingObjCollection updatePostgresqlConf()
@@ -289,7 +278,7 @@ namespace CalneLia_Common
 
         public static LoggingObjCollection runPostGresSQLFile(string file, int clinSysID, string password, int port)
         {
-            try
+            return step("runPostGresSQLFile", file, () =>
             {
                 NpgsqlConnectionStringBuilder builder = new NpgsqlConnectionStringBuilder { Host = "localhost", Port = port, Username = "postgres", Password = password };
                 using (NpgsqlConnection connection = new NpgsqlConnection(builder.ConnectionString))
@@ -299,38 +288,24 @@ namespace CalneLia_Common
                     connection.Open();
                     command.ExecuteNonQuery();
                 }
-                return Log("runPostGresSQLFile", "Ran " + file, true);
-            }
-            catch (Exception ex)
-            {
-                return Log("runPostGresSQLFile", file + ": " + ex.Message, false);
-            }
+                return "Ran " + file;
+            });
         }
-
-        #endregion
-
-        #region SQL Server
 
         public static LoggingObjCollection EnableSqlServerTcp(string server, string instance, string versionName, int majorVersion)
         {
             string keyName = @"SOFTWARE\Microsoft\Microsoft SQL Server\MSSQL" + majorVersion + "." + instance + @"\MSSQLServer\SuperSocketNetLib\Tcp";
-            try
+            return step("EnableSqlServerTcp", @"HKLM\" + keyName, () =>
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(keyName, true))
                 {
                     key.SetValue("Enabled", 1, RegistryValueKind.DWord);
                 }
-                return Log("EnableSqlServerTcp", "TCP enabled for " + server + @"\" + instance + " (SQL Server " + versionName + ")", true);
-            }
-            catch (Exception ex)
-            {
-                return Log("EnableSqlServerTcp", @"HKLM\" + keyName + ": " + ex.Message, false);
-            }
+                return "TCP enabled for " + server + @"\" + instance + " (SQL Server " + versionName + ")";
+            });
         }
 
-        /// <summary>
-        /// The first connection string to the instance that opens: Windows login, then sa.
-        /// </summary>
+        // The first connection string to the instance that opens: Windows login, then sa
         public static Tuple<string, LoggingObjCollection> checkSQLLogin()
         {
             string errors = "";
@@ -407,15 +382,8 @@ namespace CalneLia_Common
 
         public static LoggingObjCollection checkDirSize(string folder)
         {
-            try
-            {
-                long size = Directory.GetFiles(localPath(folder), "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length);
-                return Log("checkDirSize", folder + " holds " + size + " bytes", true);
-            }
-            catch (Exception ex)
-            {
-                return Log("checkDirSize", folder + ": " + ex.Message, false);
-            }
+            return step("checkDirSize", folder, () => folder + " holds "
+                + Directory.GetFiles(localPath(folder), "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length) + " bytes");
         }
 
         static SqlCommand sql(string text, params string[] namesAndValues)
@@ -465,12 +433,12 @@ namespace CalneLia_Common
 
         public static SqlCommand SQL_IM1_GetSourceConfigValues_RUNINHOUR()
         {
-            return sql("SELECT Value FROM dbo.SourceConfig WHERE Name = @Name", "@Name", "RUNINHOUR");
+            return sql(SelectSourceConfigValue, "@Name", "RUNINHOUR");
         }
 
         public static SqlCommand SQL_IM1_GetSourceConfigValue_DIRECTORY()
         {
-            return sql("SELECT Value FROM dbo.SourceConfig WHERE Name = @Name", "@Name", "DIRECTORY");
+            return sql(SelectSourceConfigValue, "@Name", "DIRECTORY");
         }
 
         public static SqlCommand SQL_IM1_CREATE_ALTER_PROCEDURE_Evmeria_SourceManager_Configuration(string createOrAlter)
@@ -507,9 +475,7 @@ namespace CalneLia_Common
                 "@Name0", "IM1TPPLAST_LOADED", "@Value0", "");
         }
 
-        /// <summary>
-        /// SourceConfig rows from the "Name,Value" lines of the CSV files in the Integration folder.
-        /// </summary>
+        // SourceConfig rows from the "Name,Value" lines of the CSV files in the Integration folder
         public static SqlCommand SQL_AddDataToSourceConfig()
         {
             string folder = localPath(EDTFolder + @"IM1\Integration");
@@ -548,40 +514,29 @@ namespace CalneLia_Common
             return loggingCol;
         }
 
-        #endregion
-
-        #region Files and programs
-
         public static LoggingObjCollection downloadFiles(XDocument config, string releaseType, string group)
         {
             LoggingObjCollection loggingCol = new LoggingObjCollection();
             foreach (XElement file in release(config, releaseType).Elements("File").Where(f => ((string)f.Attribute("Group") ?? "") == group))
             {
                 string url = (string)file.Attribute("Url"), path = (string)file.Attribute("Path");
-                try
+                loggingCol.AddRange(step("downloadFiles", url, () =>
                 {
                     using (WebClient client = new WebClient())
                     {
                         client.DownloadFile(url, path);
                     }
-                    loggingCol.AddRange(Log("downloadFiles", url + " to " + path, true));
-                }
-                catch (Exception ex)
-                {
-                    loggingCol.AddRange(Log("downloadFiles", url + ": " + ex.Message, false));
-                }
+                    return url + " to " + path;
+                }));
             }
             return loggingCol;
         }
 
-        /// <summary>
-        /// Writes the NatCode and the release's regulator settings into the appSettings of the
-        /// Regulator's web.config, replacing the values of keys that are already there.
-        /// </summary>
+        // The NatCode and the release's regulator settings, each once, in the Regulator's appSettings
         public static LoggingObjCollection updateRegulatorConfigAWS(XDocument config, string releaseType, string natCode)
         {
             string path = EDTFolder + @"Regulator\web.config";
-            try
+            return step("updateRegulatorConfigAWS", path, () =>
             {
                 XDocument webConfig = XDocument.Parse(File.ReadAllText(path));
                 XElement appSettings = webConfig.Root.Element("appSettings");
@@ -600,12 +555,8 @@ namespace CalneLia_Common
                     add.SetAttributeValue("value", setting.Item2);
                 }
                 webConfig.Save(path);
-                return Log("updateRegulatorConfigAWS", "Updated " + path, true);
-            }
-            catch (Exception ex)
-            {
-                return Log("updateRegulatorConfigAWS", path + ": " + ex.Message, false);
-            }
+                return "Updated " + path;
+            });
         }
 
         static LoggingObjCollection runEvmeria(string program, string releaseType)
@@ -631,12 +582,7 @@ namespace CalneLia_Common
             return runEvmeria("EvmeriaGuardian.exe", releaseType);
         }
 
-        #endregion
-
-        /// <summary>
-        /// Reports the result to the IMKeyDelivery web service at url; a url that is not an
-        /// address (the form's "UNKNOWN") leaves the proxy's configured address.
-        /// </summary>
+        // A url that is not an address (the form's "UNKNOWN") leaves the proxy's configured one
         public static Tuple<bool, LoggingObjCollection> IMKeyDeliverySuccess(string natCode, int clinSysID, string version, string message, bool result, string url)
         {
             try
