@@ -14,10 +14,8 @@ using ZennoZa.IMKeyDeliveryAWS;
 
 namespace CalneLia_Common
 {
-    /// <summary>
-    /// The steps of the update. Each step returns what happened as LoggingObj entries, one per
-    /// outcome, for the form to log; failures are flagged for the dashboard report.
-    /// </summary>
+    // The steps of the update. Each returns its outcomes as LoggingObj entries for the form to log;
+    // failures go to the dashboard report.
     public static class Common
     {
         public class LoggingObj
@@ -328,18 +326,24 @@ namespace CalneLia_Common
             return Tuple.Create("", Log("checkSQLLogin", "No login to " + SQLInstance + " works:" + errors, false));
         }
 
+        // Runs the command on a new connection; scalar: returns its first value
+        static object execute(string connectionString, SqlCommand command, bool scalar)
+        {
+            using (SqlConnection connection = new SqlConnection(connectionString))
+            {
+                command.Connection = connection;
+                connection.Open();
+                return scalar ? command.ExecuteScalar() : command.ExecuteNonQuery();
+            }
+        }
+
         public static LoggingObjCollection executeSQL(string connectionString, SqlCommand command, string name, int retries)
         {
             for (int attempt = 0; ; attempt++)
             {
                 try
                 {
-                    using (SqlConnection connection = new SqlConnection(connectionString))
-                    {
-                        command.Connection = connection;
-                        connection.Open();
-                        command.ExecuteNonQuery();
-                    }
+                    execute(connectionString, command, false);
                     return Log(name, "Success", true);
                 }
                 catch (Exception ex)
@@ -362,17 +366,8 @@ namespace CalneLia_Common
         {
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString))
-                {
-                    command.Connection = connection;
-                    connection.Open();
-                    object value = command.ExecuteScalar();
-                    if (value == null || value is DBNull)
-                    {
-                        return Tuple.Create("NotSet", Log(name, "No value", false));
-                    }
-                    return Tuple.Create(value.ToString(), Log(name, value.ToString(), true));
-                }
+                string value = Convert.ToString(execute(connectionString, command, true));
+                return Tuple.Create(value == "" ? "NotSet" : value, Log(name, value == "" ? "No value" : value, value != ""));
             }
             catch (Exception ex)
             {
@@ -540,10 +535,6 @@ namespace CalneLia_Common
             {
                 XDocument webConfig = XDocument.Parse(File.ReadAllText(path));
                 XElement appSettings = webConfig.Root.Element("appSettings");
-                if (appSettings == null)
-                {
-                    webConfig.Root.Add(appSettings = new XElement("appSettings"));
-                }
                 var settings = release(config, releaseType).Elements("RegulatorSetting").Select(s => Tuple.Create((string)s.Attribute("Key"), (string)s.Attribute("Value")));
                 foreach (var setting in new[] { Tuple.Create("NatCode", natCode) }.Concat(settings))
                 {

@@ -1,9 +1,8 @@
 #!/usr/bin/env python3
-"""Stand-in for the SQL Server instance .\\APOLLOMED: answers the SQL Browser's instance query on
-UDP 1434 and speaks enough TDS 7.4 for System.Data.SqlClient (pre-login without encryption, any
-login, SQL batches, sp_executesql). It runs nothing: it records every statement and its
-parameters (a JSON line each), keeps the SourceConfig values it is given (@NameN = @ValueN) and
-answers a SELECT of one (@Name). Usage: sqlserver.py RECORD-FILE [NAME=VALUE ...] (rows to start with)"""
+"""Stand-in for SQL Server .\\APOLLOMED: the instance query on UDP 1434 and enough TDS 7.4 for
+SqlClient (pre-login without encryption, any login, batches, sp_executesql). It runs nothing: it
+records each statement and its parameters, keeps the SourceConfig values it is given (@NameN =
+@ValueN) and answers a SELECT of one (@Name). Usage: sqlserver.py RECORD [NAME=VALUE ...]"""
 import json, socket, socketserver, struct, sys, threading
 
 record, sourceConfig, lock = sys.argv[1], dict(a.split('=', 1) for a in sys.argv[2:]), threading.Lock()

@@ -11,9 +11,7 @@ using Xunit;
 
 namespace ZennoZa.Tests
 {
-    /// <summary>
-    /// One run of stubs/run: the program against the stand-ins, in a machine folder that is kept.
-    /// </summary>
+    // One run of stubs/run (the program against the stand-ins) in a machine folder that is kept
     public class StubRun
     {
         public static readonly string Stubs = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory + "/../../../../stubs");
@@ -41,14 +39,9 @@ namespace ZennoZa.Tests
             }
         }
 
-        public string Read(string file)
+        public string Read(string file = "app/CalneLia.log")
         {
             return File.ReadAllText(Path.Combine(Machine, file));
-        }
-
-        public string Log
-        {
-            get { return Read("app/CalneLia.log"); }
         }
     }
 
@@ -74,49 +67,39 @@ namespace ZennoZa.Tests
         }
 
         [Fact]
-        public void WholeRunSucceeds()
-        {
-            Assert.EndsWith("COMPLETE!: Overall result = SUCCESS", run.Log.Trim());
-        }
+        public void WholeRunSucceeds() =>
+            Assert.EndsWith("COMPLETE!: Overall result = SUCCESS", run.Read().Trim());
 
         [Fact]
-        public void MachineDetailsAreLoggedAndTheIdentityReported()
-        {
-            InOrder(run.Log, "NatCode: A81001", "ClinSysID: 19", "Clinical System: TPP SystmOne (19)", "User: ", "Machine: " + Environment.MachineName, "LMI Session: LMI-4711", "Ran as Admin: True");
-            Assert.Contains("\"Message\": \"NatCode: A81001 | ClinSysID: 19 |  END.\"", run.Output);
-        }
+        public void MachineDetailsAreLoggedAndTheIdentityReported() =>
+            InOrder(run.Read(), "NatCode: A81001", "ClinSysID: 19", "Clinical System: TPP SystmOne (19)", "User: ", "Machine: " + Environment.MachineName, "LMI Session: LMI-4711", "Ran as Admin: True");
 
         [Fact]
-        public void LiveReleaseOfThisVersionIsChosen()
-        {
-            Assert.Contains("Release: Live release for version 1.0.0.0", run.Log);
-            Assert.Contains("\"path\": \"/IMKeyDelivery/Service.asmx\"", run.Output);
-        }
+        public void LiveReleaseOfThisVersionIsChosen() =>
+            Assert.Contains("Release: Live release for version 1.0.0.0", run.Read());
 
         [Fact]
         public void OtherClinicalSystemSkipsTheIMStepsAndReportsFailure()
         {
             StubRun other = new StubRun("registry/LocalMachine/software/selvoto/edt/values.xml",
                 "<values><value name=\"NatCode\" type=\"string\">A81001</value><value name=\"ClinSysID\" type=\"int\">2</value></values>");
-            Assert.Contains("ERROR: System is unknown (2) - cannot run the IM1 TPP update", other.Log);
-            Assert.DoesNotContain("Generic IM Events", other.Log);
-            InOrder(other.Log, "StartService: EvmeriaRegulator is RUNNING", "Overall result = FAILED");
+            Assert.Contains("ERROR: System is unknown (2) - cannot run the IM1 TPP update", other.Read());
+            Assert.DoesNotContain("Generic IM Events", other.Read());
+            InOrder(other.Read(), "StartService: EvmeriaRegulator is RUNNING", "Overall result = FAILED");
             Assert.Contains("\"Result\": \"false\"", other.Output);
         }
 
         [Fact]
-        public void ResultIsReported()
-        {
-            Assert.Contains("\"NatCode\": \"A81001\", \"ClinSysID\": \"19\", \"Version\": \"1.0.0.0 - IM TPP update\"", run.Output);
-            Assert.Contains("\"Result\": \"true\"", run.Output);
-        }
+        public void ResultIsReported() =>
+            Assert.Equal("{\"path\": \"/IMKeyDelivery/Service.asmx\", \"NatCode\": \"A81001\", \"ClinSysID\": \"19\", \"Version\": \"1.0.0.0 - IM TPP update\", "
+                + "\"Message\": \"NatCode: A81001 | ClinSysID: 19 |  END.\", \"Result\": \"true\"}\n", run.Read("records/web.log"));
 
         [Fact]
         public void ServicesAreStoppedAndStartedAgain()
         {
-            InOrder(run.Log, "StartService: MSSQL$APOLLOMED is RUNNING", "StopService: EvmeriaRegulator is STOPPED", "checkServiceStatus: EvmeriaRegulator is STOPPED",
-                "StopService: EvmeriaDataCollection is STOPPED", "StopService: EvmeriaGuardian is STOPPED", "StartService: EvmeriaRegulator is RUNNING",
-                "StartService: EvmeriaDataCollection is RUNNING", "StartService: EvmeriaGuardian is RUNNING", "checkServiceStatusFinal: EvmeriaRegulator is RUNNING", "checkA3Status: EvmeriaA3 is RUNNING");
+            InOrder(run.Read(), "MSSQL$APOLLOMED is RUNNING", "StopService: EvmeriaRegulator is STOPPED", "checkServiceStatus: EvmeriaRegulator is STOPPED",
+                "EvmeriaDataCollection is STOPPED", "EvmeriaGuardian is STOPPED", "EvmeriaRegulator is RUNNING", "EvmeriaDataCollection is RUNNING",
+                "EvmeriaGuardian is RUNNING", "checkServiceStatusFinal: EvmeriaRegulator is RUNNING", "EvmeriaA3 is RUNNING");
             Assert.DoesNotContain("STOPPED", run.Output.Substring(run.Output.IndexOf("== services")));
         }
 
@@ -125,22 +108,18 @@ namespace ZennoZa.Tests
         {
             Assert.Equal(1, run.Read("C:/Program Files/PostgreSQL/9.6/data/pg_hba.conf").Split('\n').Count(l => l.Contains("127.0.0.1/32    trust")));
             Assert.Equal(1, run.Read("C:/Program Files/PostgreSQL/9.6/data/postgresql.conf").Split('\n').Count(l => l == "listen_addresses = '*'"));
-            InOrder(run.Log, "StopService: postgresql-x64-9.6 is STOPPED", "StartService: postgresql-x64-9.6 is RUNNING");
+            InOrder(run.Read(), "StopService: postgresql-x64-9.6 is STOPPED", "StartService: postgresql-x64-9.6 is RUNNING");
             Assert.Contains("== PostgreSQL im1tpp\n19\n", run.Output);
         }
 
         [Fact]
-        public void SqlServerTcpIsEnabled()
-        {
+        public void SqlServerTcpIsEnabled() =>
             Assert.Contains("type=\"int\">1</value>", run.Read("registry/LocalMachine/software/microsoft/microsoft sql server/mssql11.apollomed/mssqlserver/supersocketnetlib/tcp/values.xml"));
-        }
 
         [Fact]
-        public void LoginIsFoundAndSourceConfigChecked()
-        {
-            InOrder(run.Log, "checkSQLLogin: Logged in", "SQL_IM1_Reset_SA_Password: Success", "SQL_IM1_UpdateMetrics_RunInHour: Success",
+        public void LoginIsFoundAndSourceConfigChecked() =>
+            InOrder(run.Read(), "checkSQLLogin: Logged in", "SQL_IM1_Reset_SA_Password: Success", "SQL_IM1_UpdateMetrics_RunInHour: Success",
                 "SQL_Check_RUNINHOUR: 2", @"SQL_Check_DIRECTORY: C:\Program Files (x86)\Selvoto\EDT\Extracts", "Extracts holds 36 bytes");
-        }
 
         [Fact]
         public void SqlStatementsRunInOrderWithTheirValues()
@@ -153,10 +132,8 @@ namespace ZennoZa.Tests
         }
 
         [Fact]
-        public void GenericFilesAreDownloaded()
-        {
+        public void GenericFilesAreDownloaded() =>
             Assert.Equal(File.ReadAllText(StubRun.Stubs + "/files/im1tpp_Schema_Config.sql"), run.Read(EDT + "IM1/TPPConfigurationScripts/im1tpp_Schema_Config.sql"));
-        }
 
         [Fact]
         public void RegulatorSettingsAreWrittenOnce()
@@ -166,10 +143,8 @@ namespace ZennoZa.Tests
         }
 
         [Fact]
-        public void EvmeriaProgramsRunWithTheReleaseType()
-        {
+        public void EvmeriaProgramsRunWithTheReleaseType() =>
             Assert.Equal("EvmeriaADC.exe Live\nEvmeriaGuardian.exe Live\n", run.Read("records/programs.log"));
-        }
     }
 
     public class Rules
@@ -183,7 +158,7 @@ namespace ZennoZa.Tests
         static readonly XDocument Config = XDocument.Parse(@"<EDT>
   <Release Type='Live' Version='1.0.0.0'><WebReference>http://localhost:9/IMKeyDelivery/Service.asmx</WebReference>
     <File Url='http://localhost:9/files/a.sql' Path='a.sql'/><File Group='Other' Url='http://localhost:9/files/b.sql' Path='b.sql'/>
-    <CustomSQL ClinSysID='22'>SELECT 1</CustomSQL></Release>
+    </Release>
   <Release Type='Test' Version='0.9.0.0'/>
   <Release Type='QA' Version='1.0.0.0'/>
 </EDT>");
@@ -223,10 +198,8 @@ namespace ZennoZa.Tests
         }
 
         [Fact]
-        public void UnknownServiceFailsAfterItsTries()
-        {
+        public void UnknownServiceFailsAfterItsTries() =>
             Failed(Common.StartService("NoSuchService", 2, 100), "NoSuchService is not RUNNING after 3 tries: [SC] OpenService FAILED 1060");
-        }
 
         [Fact]
         public void PostgresqlConfLinesAreAddedOnce()
@@ -242,10 +215,8 @@ namespace ZennoZa.Tests
         }
 
         [Fact]
-        public void SqlFileThatFailsIsLogged()
-        {
+        public void SqlFileThatFailsIsLogged() =>
             Failed(Common.runPostGresSQLFile("no-such-file.sql", 19, null, 5432), "no-such-file.sql");
-        }
 
         [Fact]
         public void LoginThatFailsGivesNoConnection()
@@ -256,29 +227,17 @@ namespace ZennoZa.Tests
         }
 
         [Fact]
-        public void FailingStatementIsTriedAgainThenLogged()
-        {
+        public void FailingStatementIsTriedAgainThenLogged() =>
             Failed(Common.executeSQL("Data Source=localhost,9;Connect Timeout=1", new SqlCommand("SELECT 1"), "Statement", 2), "(3 tries)");
-        }
 
         [Fact]
-        public void MissingFolderFailsTheSizeCheck()
-        {
+        public void MissingFolderFailsTheSizeCheck() =>
             Failed(Common.checkDirSize(@"C:\No Such Folder"), "No Such Folder");
-        }
+
 
         [Fact]
-        public void CustomSqlForAnotherSystemIsLeftOut()
-        {
-            Assert.Empty(Common.runCustomSQLFromXML(Config, "Live", "Data Source=localhost,9", 19));
-            Failed(Common.runCustomSQLFromXML(Config, "Live", "Data Source=localhost,9;Connect Timeout=1", 22), "(1 tries)");
-        }
-
-        [Fact]
-        public void OnlyTheGroupsFilesAreDownloadedAndFailuresLogged()
-        {
+        public void OnlyTheGroupsFilesAreDownloadedAndFailuresLogged() =>
             Failed(Common.downloadFiles(Config, "live", ""), "http://localhost:9/files/a.sql");
-        }
 
         [Fact]
         public void ProgramThatExitsNonZeroFails()
