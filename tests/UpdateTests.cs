@@ -157,9 +157,7 @@ namespace ZennoZa.Tests
 
         static readonly XDocument Config = XDocument.Parse(@"<EDT>
   <Release Type='Live' Version='1.0.0.0'><WebReference>http://localhost:9/IMKeyDelivery/Service.asmx</WebReference>
-    <File Url='http://localhost:9/files/a.sql' Path='a.sql'/><File Group='Other' Url='http://localhost:9/files/b.sql' Path='b.sql'/>
-    </Release>
-  <Release Type='Test' Version='0.9.0.0'/>
+    <File Url='http://localhost:9/files/a.sql' Path='a.sql'/><File Group='Other' Url='http://localhost:9/files/b.sql' Path='b.sql'/></Release>
   <Release Type='QA' Version='1.0.0.0'/>
 </EDT>");
 
