@@ -364,25 +364,23 @@ namespace ZennoZa
                         Thread.Sleep(30000);
                     }
                 }
-
-                // complete
-                Logging("COMPLETE!", "Overall result = " + Result.ToString().Replace("True", "SUCCESS").Replace("False", "FAILED check log"), true, false);
-                // Set unconditionally, then replaced just below when Result is false.
-                this.Text = "TPP - Update completed successfully!";
-
-                // if it failed
-                if (Result == false)
-                {
-                    Logging("ERRORS listed above are as follows", errorMessages, true, false);
-                    this.Text = "TPP - Update completed with ERRORS!";
-                }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Any exception while reporting ends the application, skipping the completion log
-                // and the title change.
-                Application.Exit();
-                this.Close();
+                // An exception while reporting is logged as a failure, and the completion below still runs
+                Logging("WebServiceUpdate", ex.Message, false, false);
+            }
+
+            // complete
+            Logging("COMPLETE!", "Overall result = " + Result.ToString().Replace("True", "SUCCESS").Replace("False", "FAILED check log"), true, false);
+            // Set unconditionally, then replaced just below when Result is false.
+            this.Text = "TPP - Update completed successfully!";
+
+            // if it failed
+            if (Result == false)
+            {
+                Logging("ERRORS listed above are as follows", errorMessages, true, false);
+                this.Text = "TPP - Update completed with ERRORS!";
             }
         }
 
@@ -406,28 +404,24 @@ namespace ZennoZa
                 string FilePath = Application.StartupPath + @"\CalneLia.log";
                 if (!File.Exists(FilePath))
                 {
-                    // Create a file to write to.
+                    // Create a file to write to; the event itself is appended below.
                     using (StreamWriter sw = File.CreateText(FilePath))
                     {
                         sw.WriteLine(DateTime.Now + " - Log started");
-                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
                     }
                 }
-                else
+                using (StreamWriter sw = File.AppendText(FilePath))
                 {
-                    using (StreamWriter sw = File.AppendText(FilePath))
+                    if (success == true)
                     {
-                        if (success == true)
-                        {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
-                        }
-                        else
-                        {
-                            sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
-                            // errorMessages collects every failure for the summary logged at the
-                            // end of WebServiceUpdate.
-                            errorMessages = errorMessages + Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
-                        }
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": " + messageStr);
+                    }
+                    else
+                    {
+                        sw.WriteLine(DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr);
+                        // errorMessages collects every failure for the summary logged at the
+                        // end of WebServiceUpdate.
+                        errorMessages = errorMessages + Environment.NewLine + "-------------------------------------" + DateTime.Now + " - " + eventStr + ": ***FAILED*** " + messageStr;
                     }
                 }
             }
@@ -446,9 +440,9 @@ namespace ZennoZa
                 }
 
                 returnMessage = returnMessage + eventStr + ": " + messageStr + " | ";
-                if (messageStr.Length > 3980)
+                if (returnMessage.Length > 3980)
                 {
-                    messageStr = messageStr.Substring(0, 3980);
+                    returnMessage = returnMessage.Substring(0, 3980);
                 }
             }
 
