@@ -462,14 +462,8 @@ namespace ZennoZa
             // ToList iterates over a snapshot of the collection.
             foreach (var loggingObj in loggingCol.ToList())
             {
-                // Set the values
-                string EventStr = loggingObj.EventStr;
-                string MessageStr = loggingObj.MessageStr;
-                bool Success = loggingObj.Success;
-                bool ReturnToDash = loggingObj.ReturnToDash;
-
                 // Log event
-                Logging(EventStr, MessageStr, Success, ReturnToDash);
+                Logging(loggingObj.EventStr, loggingObj.MessageStr, loggingObj.Success, loggingObj.ReturnToDash);
 
                 // refresh the listbox
                 this.Refresh();
