@@ -13,7 +13,7 @@ namespace ZennoZa
 {
     public partial class TPPUpdate : Form
     {
-        string LogLMISessionName = "unknown";
+        string LMISessionID = "unknown";
         string releaseType = "unknown";
         /// <summary>
         /// Starts true and is only ever cleared, by Logging on any unsuccessful entry. Once false
@@ -142,9 +142,9 @@ namespace ZennoZa
             machineName = machineNameTuple.Item1;
             LoggingCol(machineNameTuple.Item2);
 
-            Tuple<string, Common.LoggingObjCollection> LogLMISessionNameTuple = Common.LogLMISessionID();
-            LogLMISessionName = LogLMISessionNameTuple.Item1;
-            LoggingCol(LogLMISessionNameTuple.Item2);
+            Tuple<string, Common.LoggingObjCollection> LMISessionIDTuple = Common.LogLMISessionID();
+            LMISessionID = LMISessionIDTuple.Item1;
+            LoggingCol(LMISessionIDTuple.Item2);
 
             // Establish whether running as Admin
             Tuple<bool, Common.LoggingObjCollection> ranAsAdminTuple = Common.ranAsAdmin();
