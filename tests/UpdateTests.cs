@@ -45,12 +45,12 @@ namespace ZennoZa.Tests
         }
     }
 
-    public class Jobs : IClassFixture<StubRun>
+    public class FullRun : IClassFixture<StubRun>
     {
         const string EDT = "C:/Program Files (x86)/Selvoto/EDT/";
         readonly StubRun run;
 
-        public Jobs(StubRun run)
+        public FullRun(StubRun run)
         {
             this.run = run;
         }
